@@ -121,7 +121,7 @@ namespace WIBUKEYLib
             string serial = attached.First(line => line.StartsWith("box ")).Split(' ').Last();
             List<string> lines = new List<string>(attached);
             bool forThisBox = false;
-            foreach (string line in (ModifyUpdateData ?? "").Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string line in ModifyUpdateData.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string[] fields = line.Split(' ');
                 if (fields[0] == "box" && fields.Length == 3)

@@ -192,7 +192,7 @@ namespace WibuKey
 
     public class WibuKeyHelperFunctions
     {
-        // Access to the local subsystem ("" names it), with no dialogs of the runtime's own
+        // Access to a WibuKey subsystem ("": the local one)
         public HWKBSYSTEM AccessSilent(string pszSystem)
         {
             return API.WkbAccess2(pszSystem, 0);
