@@ -16,7 +16,7 @@ using Grapevine.Shared;
 
 namespace Grapevine.Shared
 {
-    public enum HttpMethod { ALL, GET, POST, PUT, DELETE }
+    public enum HttpMethod { ALL, GET, POST }
 }
 
 namespace Grapevine.Interfaces.Server
