@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using WIBUKEYLib;
 
 namespace DalveNia
 {
@@ -9,7 +8,6 @@ namespace DalveNia
         /// <summary>
         /// The main entry point for the application.
         /// </summary>
-        /// 
         [STAThread]
         static void Main()
         {

@@ -5,9 +5,6 @@ using Grapevine.Server.Attributes;
 using Grapevine.Shared;
 using Grapevine.Interfaces.Server;
 using Newtonsoft.Json.Linq;
-using Size = System.Drawing.Size; 
-using Rectangle = System.Drawing.Rectangle;            
-using System.Windows.Forms;
 using WibuKey;
 using WIBUKEYLib;
 
