@@ -20,20 +20,20 @@ namespace DalveNia
         public IHttpContext GetSerialNumber(IHttpContext httpContext)
         {
             API objApi = new API();
-            WibuKeyHelperFunctions objHWibuKeyHelper = new WibuKeyHelperFunctions();
-            HWKBSYSTEM hWkbSystem = objHWibuKeyHelper.AccessSilent("");
+            WibuKeyHelperFunctions objWibuKeyHelper = new WibuKeyHelperFunctions();
+            HWKBSYSTEM hWkbSystem = objWibuKeyHelper.AccessSilent("");
             string port = objApi.WkbEnumPorts(hWkbSystem, 256)[0].ToString();
             WKBSERIAL[] ppawkbsn = null;
-            uint ulSerial2 = 0;
+            uint ulSerial = 0;
             objApi.WkbListPort(hWkbSystem, 256, port, out ppawkbsn);
             if (ppawkbsn.Length > 0)
             {
-                ulSerial2 = ppawkbsn[0].ulSerial;
+                ulSerial = ppawkbsn[0].ulSerial;
             }
-            if (ulSerial2 != 0)
+            if (ulSerial != 0)
             {
                
-                string strMessage = ulSerial2.ToString();
+                string strMessage = ulSerial.ToString();
                 httpContext.Response.SendResponse(strMessage);
             }
             else
@@ -42,11 +42,11 @@ namespace DalveNia
 
                 if (ppawkbsn.Length > 0)
                 {
-                    ulSerial2 = ppawkbsn[0].ulSerial;
+                    ulSerial = ppawkbsn[0].ulSerial;
                 }
-                if (ulSerial2 != 0)
+                if (ulSerial != 0)
                 {
-                    string strMessage = ulSerial2.ToString();
+                    string strMessage = ulSerial.ToString();
                     httpContext.Response.SendResponse(strMessage);
                 }
                 else
@@ -204,8 +204,8 @@ namespace DalveNia
             try
             {
                 API objApi = new API();
-                WibuKeyHelperFunctions objHWibuKeyHelper = new WibuKeyHelperFunctions();
-                HWKBSYSTEM hWkbSystem = objHWibuKeyHelper.AccessSilent("");
+                WibuKeyHelperFunctions objWibuKeyHelper = new WibuKeyHelperFunctions();
+                HWKBSYSTEM hWkbSystem = objWibuKeyHelper.AccessSilent("");
                 string port = objApi.WkbEnumPorts(hWkbSystem, 256)[0].ToString();
                 HWKBENTRY hWkbEntry = objApi.WkbOpen(hWkbSystem, 1, port, FIRMCODE, esd_id);
 
@@ -220,7 +220,7 @@ namespace DalveNia
                 objApi.WkbListBox(hWkbSystem, 1, port, ppawkbsn[0], out ppBoxData);
 
                 uint _serial = ppawkbsn[0].ulSerial;
-                uint _eesd_id = ppBoxData.awkbbxe[0].ulUserCode;
+                uint _esd_id = ppBoxData.awkbbxe[0].ulUserCode;
                 uint _tech_no = ppBoxData.awkbbxe[0].ulDataHigh;
 
                 int key_version = 0;
@@ -243,14 +243,14 @@ namespace DalveNia
                 DateTime date_of_expiry = new DateTime(year, month, day);
                 string expiry_date = date_of_expiry.ToString("yyyy-MM-dd");
 
-                uint expiry_full_date_int = ppBoxData.awkbbxe[3].ulDataLow;
+                uint last_used_int = ppBoxData.awkbbxe[3].ulDataLow;
 
                 date_of_expiry = new DateTime(1981, 1, 1);
-                date_of_expiry = date_of_expiry.AddDays(expiry_full_date_int / 3600 / 24);
-                string expiry_full_date = date_of_expiry.ToString("yyyy-MM-dd");
+                date_of_expiry = date_of_expiry.AddDays(last_used_int / 3600 / 24);
+                string last_used = date_of_expiry.ToString("yyyy-MM-dd");
 
 
-                uint MPointData_2 = ppBoxData.awkbbxe[2].ulDataLow;
+                uint limit_counter = ppBoxData.awkbbxe[2].ulDataLow;
                 uint _secondary_esd_code = ppBoxData.awkbbxe[4].ulUserCode;
                 string _secondary_esd_expiry = "";
                 string _secondary_esd_first_used = "";
@@ -260,10 +260,10 @@ namespace DalveNia
                     uint secondary_esd_expiry_int = ppBoxData.awkbbxe[4].ulDataHigh;
                     _secondary_esd_expiry = DateTime.Now.AddDays(Convert.ToDouble(secondary_esd_expiry_int)).ToString("yyyy-MM-dd");
 
-                    uint secondary_esd_usedfrst_int = ppBoxData.awkbbxe[4].ulDataLow;
-                    if (secondary_esd_usedfrst_int > 0)
+                    uint secondary_esd_first_used_int = ppBoxData.awkbbxe[4].ulDataLow;
+                    if (secondary_esd_first_used_int > 0)
                     {
-                        string hex_string = string.Format("{0:X}", secondary_esd_usedfrst_int);
+                        string hex_string = string.Format("{0:X}", secondary_esd_first_used_int);
                         int year_1 = Convert.ToInt32(hex_string.Substring(1, 3), 16);
                         int month_1 = Convert.ToInt32(hex_string.Substring(4, 2), 16);
                         int day_1 = Convert.ToInt32(hex_string.Substring(6, 2), 16);
@@ -279,13 +279,13 @@ namespace DalveNia
 
                 dynamic json_response = new JObject();
                 json_response.Serial = _serial;
-                json_response.ESDID = _eesd_id;
+                json_response.ESDID = _esd_id;
                 json_response.TechNo = _tech_no;
                 json_response.KeyVersion = key_version;
                 json_response.ExpiryDate = _date;
                 json_response.ExpiryFullDate = expiry_date;
-                json_response.LastUsed = expiry_full_date;
-                json_response.LimitCounter = MPointData_2;
+                json_response.LastUsed = last_used;
+                json_response.LimitCounter = limit_counter;
                 json_response.SecondaryESDID = _secondary_esd_code;
                 json_response.SecondaryESDExpiryDate = _secondary_esd_expiry;
                 json_response.SecondaryESDExpiryFullDate = _secondary_esd_first_used;
@@ -311,19 +311,19 @@ namespace DalveNia
 
 
                 API objApi = new API();
-                WibuKeyHelperFunctions objHWibuKeyHelper = new WibuKeyHelperFunctions();
-                HWKBSYSTEM hWkbSystem = objHWibuKeyHelper.AccessSilent("");
+                WibuKeyHelperFunctions objWibuKeyHelper = new WibuKeyHelperFunctions();
+                HWKBSYSTEM hWkbSystem = objWibuKeyHelper.AccessSilent("");
                 string port = objApi.WkbEnumPorts(hWkbSystem, 256)[0].ToString();
                 WKBSERIAL[] ppawkbsn = null;
-                uint ulSerial2 = 0;
+                uint ulSerial = 0;
                 objApi.WkbListPort(hWkbSystem, 256, port, out ppawkbsn);
                 if (ppawkbsn.Length > 0)
                 {
-                    ulSerial2 = ppawkbsn[0].ulSerial;
+                    ulSerial = ppawkbsn[0].ulSerial;
                 }
-                if (ulSerial2 != 0)
+                if (ulSerial != 0)
                 {
-                    string strMessage = ulSerial2.ToString() + " - " + port;
+                    string strMessage = ulSerial.ToString() + " - " + port;
                     httpContext.Response.SendResponse(strMessage);
                 }
                 else
@@ -332,11 +332,11 @@ namespace DalveNia
 
                     if (ppawkbsn.Length > 0)
                     {
-                        ulSerial2 = ppawkbsn[0].ulSerial;
+                        ulSerial = ppawkbsn[0].ulSerial;
                     }
-                    if (ulSerial2 != 0)
+                    if (ulSerial != 0)
                     {
-                        string strMessage = ulSerial2.ToString() + " - " + port;
+                        string strMessage = ulSerial.ToString() + " - " + port;
                         httpContext.Response.SendResponse(strMessage);
                     }
                     else
