@@ -38,7 +38,7 @@ namespace DalveNia
             }
             else
             {
-                int status = objApi.WkbListPort(hWkbSystem, 256, "USB", out ppawkbsn);
+                objApi.WkbListPort(hWkbSystem, 256, "USB", out ppawkbsn);
 
                 if (ppawkbsn.Length > 0)
                 {
@@ -258,7 +258,7 @@ namespace DalveNia
                 if (_secondary_esd_code > 0)
                 {
                     uint secondary_esd_expiry_int = ppBoxData.awkbbxe[4].ulDataHigh;
-                    _secondary_esd_expiry = DateTime.Now.AddDays(Convert.ToDouble(secondary_esd_expiry_int)).ToString("yyyy-MM-dd");
+                    _secondary_esd_expiry = DateTime.Now.AddDays(secondary_esd_expiry_int).ToString("yyyy-MM-dd");
 
                     uint secondary_esd_first_used_int = ppBoxData.awkbbxe[4].ulDataLow;
                     if (secondary_esd_first_used_int > 0)
@@ -328,7 +328,7 @@ namespace DalveNia
                 }
                 else
                 {
-                    int status = objApi.WkbListPort(hWkbSystem, 256, "USB", out ppawkbsn);
+                    objApi.WkbListPort(hWkbSystem, 256, "USB", out ppawkbsn);
 
                     if (ppawkbsn.Length > 0)
                     {
