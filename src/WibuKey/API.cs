@@ -69,7 +69,7 @@ namespace WibuKey
         public IntPtr pvCtrl;
     }
 
-    [StructLayout(LayoutKind.Sequential, Pack = 1, Size = 1)]
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct WKBBOXENTRY
     {
         public uint flCtrl;
